@@ -11,6 +11,7 @@ namespace Quest.DataCompare.PL
         Source = 0x4,
         Target = 0x8,
         Compared = 0x10,
-        ConflictType = 0x20
+        ConflictType = 0x20,
+        Differ = 0x40
     }
 }

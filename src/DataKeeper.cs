@@ -98,14 +98,13 @@ namespace Quest.DataCompare.PL
 
         /// <summary>
         /// Setting a row back to the default removes its exception; any other change adds one.
-        /// Calling Add twice for the same row with the same non-default value throws, because the
-        /// key already exists.
+        /// Setting a row to the state it already has leaves it as it is.
         /// </summary>
         public void CheckRow(bool check, int rowIndex) {
             if (check == m_checked) {
                 m_checkedRowsDic.Remove(rowIndex);
             } else {
-                m_checkedRowsDic.Add(rowIndex, check);
+                m_checkedRowsDic[rowIndex] = check;
             }
         }
 

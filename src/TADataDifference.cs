@@ -217,8 +217,8 @@ namespace Quest.DataCompare.PL
             IList<TAPairColumnWithUniqueNames> listForSelect = CreateUniqueNamesForColumns(m_Owner.ColumnPairs);
             TAObjectWithColumns iTableSource = m_Owner.Source;
             TAObjectWithColumns iTableTarget = m_Owner.Target;
-            IList<TAColumn> iColsSource = iTableSource.Columns;
-            IList<TAColumn> iColsTarget = iTableTarget.Columns;
+            DictionaryList iColsSource = iTableSource.Columns;
+            DictionaryList iColsTarget = iTableTarget.Columns;
 
             m_arrKeyColumns = new List<TAPairColumnWithUniqueNames>();
             m_arrNotKeyColumns = new List<TAPairColumnWithUniqueNames>();
@@ -505,7 +505,7 @@ namespace Quest.DataCompare.PL
 
 						bool ignored = m_columnIgnoreList[i];
 						bool diff = arrDiffColumns[i];
-						CellState state = ignored ? CellState.Ignored : diff ? CellState.Changed : CellState.NotChanged;
+						CellState state = ignored ? CellState.NotCompared : diff ? CellState.NotEqual : CellState.Equal;
 						m_arrObjUnion[dkCol] = new DataCell(rowSource[srcCol], state);
 						// The target value is read at the same reader index as the source value.
 						// Both SELECT lists put non-key pair i at position k + i.

@@ -588,20 +588,20 @@ namespace Quest.DataCompare.PL
 						else if (pOWC.Target != null)
 						{
 							//find the same columns
-							List<TAColumn> itemList = new List<TAColumn>();
+							List<TAColumn> columnList = new List<TAColumn>();
 							foreach (TAColumn tgtCol in pOWC.Target.Columns)
 							{
 								if (pCol.CaptionTarget != null && tgtCol.Name.ToUpperInvariant() == pCol.CaptionTarget.ToUpperInvariant())
-									itemList.Add(tgtCol);
+									columnList.Add(tgtCol);
 							}
 
 							//if column with specific name is found
-							if (itemList.Count > 0)
+							if (columnList.Count > 0)
 							{
 								int maxColIndex = 0;
-								for (int n = 0; n < itemList.Count; n++)
+								for (int n = 0; n < columnList.Count; n++)
 								{
-									if (itemList[n].Name == pCol.CaptionTarget)
+									if (columnList[n].Name == pCol.CaptionTarget)
 									{
 										maxColIndex = n;
 										break;
@@ -609,7 +609,7 @@ namespace Quest.DataCompare.PL
 								}
 
 
-								pCol.Target = itemList[maxColIndex];
+								pCol.Target = columnList[maxColIndex];
 							}
 							//no pair for source column found
 							else

@@ -4,13 +4,6 @@ using System.Text;
 
 namespace Quest.DataCompare.PL
 {
-	public enum StorageLocation : int
-	{
-		Undefined,
-		Memory,
-		HDD
-	}
-
 	public class TextStorage : IDisposable
 	{
 		public TextStorage()
