@@ -210,8 +210,9 @@ namespace Quest.DataCompare.PL
         public void CompareData(DataToCompare compareFlags, ComparisionOptions cmpOptions,
             string FileCacheFolder, ICommandProgress progress, ConfirmRetryHandler retryHandler, EventHandler<RowAddedEventArgs> dkRowAddedHandler, bool extractDataOnly, int rowLimit)
         {
-            // Initialize row counts
+            // Initialize row counts; a cancel of an earlier compare does not stop this one
             m_RCounts = new RowCounts();
+            m_cancelCompare = false;
             
             // Set the columns for comparison.
             IList<TAPairColumnWithUniqueNames> listForSelect = CreateUniqueNamesForColumns(m_Owner.ColumnPairs);

@@ -392,6 +392,8 @@ namespace Quest.DataCompare.PL
             string FileCacheFolder, ICommandProgress progress, ConfirmRetryHandler retryHandler, EventHandler<RowAddedEventArgs> dkRowAddedHandler,
             bool extractDataOnly, int rowLimit)
         {
+            // A cancel of an earlier compare does not stop this one.
+            m_canceling = false;
             // Scans only until at least one compared column and one key column have both been
             // found.
             bool bHasKeyColumns = false, bHasNeedCompareColumns = false;
