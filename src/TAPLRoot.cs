@@ -1108,6 +1108,9 @@ namespace Quest.DataCompare.PL
 				/*** Insert scripting section ***/
 				insertScripter.Script (state, ref actuallyInsertedRecords);
 				
+				/*** Delete conflict resolver scripting section: before the inserts of the same keys ***/
+				deleteConflictScripter.Script (state, ref actuallyDeletedRecords);
+
 				/*** Insert conflict resolver section ***/
 				insertConflictResolverScripter.Script (state, ref actuallyInsertedRecords);
 
@@ -1116,9 +1119,6 @@ namespace Quest.DataCompare.PL
 			
 				/*** Delete scripting section ***/
 				deleteScripter.Script (state, ref actuallyDeletedRecords);
-
-				/*** Delete conflict resolver scripting section ***/
-				deleteConflictScripter.Script (state, ref actuallyDeletedRecords);
 
 				//committing changes to database
 				OperationScripter.ScriptCommit (state, TranType.EachTableInTransaction);
