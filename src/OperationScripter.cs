@@ -33,6 +33,10 @@ namespace Quest.DataCompare.PL
             /// Statements left before EachNOperationsInTransaction commits.
             /// </summary>
             public int RowsInTrans;
+            /// <summary>
+            /// Checked rows met so far in the whole script, for EachNRecord.
+            /// </summary>
+            public int CheckedRows;
             public ICommandProgress Progress;
             public TAPairObjectWithColumns TablePair;
         }
@@ -83,7 +87,6 @@ namespace Quest.DataCompare.PL
 
             bool fromTop = options.ExtractionType == RowsScriptType.RecordsFromTop ||
                            options.ExtractionType == RowsScriptType.PercentsFromTop;
-            int checkedRows = 0;
             bool started = false;
             for (int i = 0; i < rows.RowCount; i++)
             {
@@ -92,8 +95,8 @@ namespace Quest.DataCompare.PL
                     break;
                 if (!rows.IsRowChecked(i))
                     continue;
-                checkedRows++;
-                if (options.ExtractionType == RowsScriptType.EachNRecord && checkedRows % options.ExtractionNumber != 0)
+                state.CheckedRows++;
+                if (options.ExtractionType == RowsScriptType.EachNRecord && state.CheckedRows % options.ExtractionNumber != 0)
                     continue;
 
                 DKRow row = rows.GetRow(i);
