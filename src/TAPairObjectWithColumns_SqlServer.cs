@@ -280,8 +280,9 @@ namespace Quest.DataCompare.PL
         {
             try
             {
-                // The args are stored before the cancel check, so CancelDataRead can reach the
-                // commands once the threads start.
+                // A cancel of an earlier run does not stop this count. The args are stored before
+                // the cancel check, so CancelDataRead can reach the commands once the threads start.
+                m_canceling = false;
                 m_sourceCountArgs = new CountArgs(Source, CustomFilterSource);
                 m_targetCountArgs = new CountArgs(Target, CustomFilterTarget);
 

@@ -263,8 +263,11 @@ namespace Quest.DataCompare.PL.Tests
             Assert.Single(results);
             Assert.True(((TAPLWizardResults)results[0]).SourceOnly < 50);
 
-            results = m_data.Compare(root, null, new TestProgress());
+            TestProgress progress = new TestProgress();
+            results = m_data.Compare(root, null, progress);
             Assert.Equal(2, results.Count);
+            Assert.Contains("ROW_COUNT", progress.Messages);
+            Assert.Equal(52, progress.StepMax);
             Assert.Equal(50, TestData.Pair(root, "people").DataDiff.RCounts.RowsSourceOnly);
             Assert.Equal(1, ((TAPLWizardResults)results[1]).Equal);
         }
