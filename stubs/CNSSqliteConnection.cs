@@ -3,6 +3,7 @@
 using System.Collections;
 using System.Data;
 using System.Data.Common;
+using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 using Quest.DataCompare.PL;
 using Quest.DataCompare.PL.Enumerators;
@@ -31,6 +32,11 @@ namespace Quest.DataCompare.Stubs
 
         public override DbCommand CreateDbCommand(string query)
         {
+            // SQL Server's "SELECT TOP n ...", which the library writes for a row limit, runs as
+            // SQLite's "SELECT ... LIMIT n".
+            Match top = Regex.Match(query, @"^SELECT TOP (\d+) ");
+            if (top.Success)
+                query = "SELECT " + query.Substring(top.Length) + " LIMIT " + top.Groups[1].Value;
             return new SqliteCommand(query, (SqliteConnection)m_idbConnection);
         }
 

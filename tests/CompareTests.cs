@@ -203,6 +203,12 @@ namespace Quest.DataCompare.PL.Tests
             pair.CustomFilterTarget = "id < 4";
             TAPLWizardResults result = (TAPLWizardResults)m_data.Compare(root)[0];
             Assert.Equal(new[] { 1, 1, 0, 0 }, new[] { result.Equal, result.Different, result.SourceOnly, result.TargetOnly });
+
+            // a row limit of 2 reads the first 2 rows by key of each side, after the filter: source 2 and 3, target 1 and 2
+            pair.CustomFilterSource = "id <> 1";
+            pair.CustomFilterTarget = null;
+            result = (TAPLWizardResults)m_data.Compare(root, null, null, null, 2)[0];
+            Assert.Equal(new[] { 0, 1, 1, 1 }, new[] { result.Equal, result.Different, result.SourceOnly, result.TargetOnly });
         }
 
         [Fact]

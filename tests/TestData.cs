@@ -97,10 +97,10 @@ namespace Quest.DataCompare.PL.Tests
         }
 
         public System.Collections.ArrayList Compare(TAPLRoot root, ComparisionOptions options = null,
-            ICommandProgress progress = null, EventHandler<RowAddedEventArgs> rowAdded = null)
+            ICommandProgress progress = null, EventHandler<RowAddedEventArgs> rowAdded = null, int rowLimit = -1)
         {
             return root.FillResults(null, new CompareTypesOptions(), options ?? new ComparisionOptions(), Cache,
-                null, progress, null, rowAdded, false, -1);
+                null, progress, null, rowAdded, false, rowLimit);
         }
 
         /// <summary>
