@@ -398,8 +398,9 @@ namespace Quest.DataCompare.PL
             if (isErorr)
             {
                 // The collected errors are written as a single SQL block comment, so the script
-                // stays runnable.
-                sk.WriteStatement(string.Format("/*{0}*/{1}", exceptionText, System.Environment.NewLine));
+                // stays runnable; comment marks in the values are broken up so that the comment
+                // ends only at its own end.
+                sk.WriteStatement(string.Format("/*{0}*/{1}", exceptionText.Replace("*/", "* /").Replace("/*", "/ *"), System.Environment.NewLine));
             }
         }
 

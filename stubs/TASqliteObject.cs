@@ -85,11 +85,19 @@ namespace Quest.DataCompare.Stubs
                 literal = ((double)data).ToString("R", CultureInfo.InvariantCulture);
             else if (data is float)
                 literal = ((float)data).ToString("R", CultureInfo.InvariantCulture);
+            else if (data is string && isNumber(targetColumn.GetCompatibleType()))
+                // as in SQL Server, a text value goes into a numeric column only as a number
+                literal = Convert.ToDecimal(data, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
             else if (data is string || data is Guid || data is TimeSpan)
                 literal = quote(Convert.ToString(data, CultureInfo.InvariantCulture));
             else
                 literal = Convert.ToString(data, CultureInfo.InvariantCulture);
             sk.Write(literal);
+        }
+
+        private static bool isNumber(CommonDatatype type)
+        {
+            return type == CommonDatatype.Integer || type == CommonDatatype.Decimal || type == CommonDatatype.Float;
         }
 
         private static string quote(string text)

@@ -161,6 +161,17 @@ namespace Quest.DataCompare.PL.Tests
         }
 
         [Fact]
+        public void ConversionErrorsStayInsideTheirComment()
+        {
+            m_source = m_data.NewDb("source", "CREATE TABLE t (id int PRIMARY KEY, n text)", "INSERT INTO t VALUES (1, '5 */ 6')");
+            m_target = m_data.NewDb("target", "CREATE TABLE t (id int PRIMARY KEY, n int)");
+            List<string> script = blocks(generate(comparedAgain(TestData.Root(m_source, m_target)), true, new SynchOptions()));
+            string comment = script.Single(b => b.StartsWith("/*"));
+            Assert.Contains("(Original value is 5 * / 6)", comment);
+            Assert.Equal(comment.Length - 2, comment.IndexOf("*/"));
+        }
+
+        [Fact]
         public void TransactionMarkersFollowTheTransactionType()
         {
             TAPLRoot root = compared();
