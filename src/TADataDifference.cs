@@ -261,10 +261,14 @@ namespace Quest.DataCompare.PL
 
             ExecuteQuery(iTableSource, iTableTarget, sSqlSource, sSqlTarget);
 
-            // A cancel during query execution returns with empty keepers, and no reader is closed
-            // here.
+            // A cancel during query execution returns with empty keepers; the commands are
+            // cancelled before the readers are closed, as at the end of the compare.
             if (m_cancelCompare)
             {
+                c1.Cancel();
+                c2.Cancel();
+                dr1.Close();
+                dr2.Close();
                 Settings.LogInfo(Settings.Log__ComparisonCanceled);
                 return;
             }
