@@ -98,12 +98,11 @@ namespace Quest.DataCompare.PL
         {
             get
             {
-                // Reads the server type from m_Source, so with a null Source this throws even when
-                // the target captions are set.
+                // The target server's type decides, so the caption needs neither Source nor Target.
                 if(m_CaptionTargetSchema != null && m_CaptionTargetTable != null)
                 {
                     //Check if we are dealing with a table display string and wish to hide the Schema Display.
-                    if (m_Source.Container.Server.ServerType != ServerType.CloudDatabase && m_Source.Container.Server.ServerType != ServerType.Excel)
+                    if (TAPLRoot.TargetServerType != ServerType.CloudDatabase && TAPLRoot.TargetServerType != ServerType.Excel)
                     {
                         return m_CaptionTargetSchema + "." + m_CaptionTargetTable;
                     }                       

@@ -127,6 +127,7 @@ namespace Quest.DataCompare.PL.Tests
             formatter.Serialize(stream, root.TableList);
             stream.Position = 0;
             List<TAPairObjectWithColumns> list = (List<TAPairObjectWithColumns>)formatter.Deserialize(stream);
+            Assert.Equal("main.people", list[0].CaptionTargetSchemaAndTable);
 
             TAPLRoot restored = new TAPLRoot();
             restored.SourceServer = root.SourceServer;
