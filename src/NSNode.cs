@@ -88,12 +88,11 @@ namespace Quest.DataCompare.PL
 		}
 
 		/// <summary>
-		/// Keeps reference hashing while Equals compares values, so two equal nodes can land in
-		/// different hash buckets.
+		/// Hashes what Equals compares, so equal nodes land in the same hash bucket.
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return base.GetHashCode ();
+			return ItemType.GetHashCode() ^ (FullName ?? string.Empty).GetHashCode();
 		}
 
 		/// <summary>

@@ -51,6 +51,8 @@ namespace Quest.DataCompare.PL.Tests
             TAObjectWithColumns view = (TAObjectWithColumns)target.Views["names"];
             Assert.Equal(SQLObject.View, view.ItemType);
             Assert.Same(target, view.Container);
+            // a node of the same type and name under the same parent is equal, and hashes alike
+            Assert.Contains(new TASqliteObject(SQLObject.View) { Name = "names", Parent = target }, new HashSet<CNSNode>(target.Views));
 
             TAObjectWithColumns people = (TAObjectWithColumns)target.Tables["people"];
             Assert.Equal(SQLObject.Table, people.ItemType);
