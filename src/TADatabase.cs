@@ -68,7 +68,7 @@ namespace Quest.DataCompare.PL
             get { return m_itreecollViews; }
         }
 
-        public DictionaryList Columns
+        public DictionaryList Triggers
         {
             get { return m_itreecollTriggers; }
         }
