@@ -266,9 +266,10 @@ namespace Quest.DataCompare.PL
             fi = new System.IO.FileInfo(sfile);
             if (fi.Exists)
             {
+                System.IO.StreamReader fs = null;
                 try
                 {
-                    System.IO.StreamReader fs = new System.IO.StreamReader(sfile);
+                    fs = new System.IO.StreamReader(sfile);
                     DataSet tnsnames = new DataSet();
 
                     string strOLEDBCommand = ConStrings.OLEDB_OraTNS;
@@ -306,14 +307,15 @@ namespace Quest.DataCompare.PL
                             continue;
                         }
 
-                        // An entry name is taken from a line with spaces only while bodys is 0.
-                        // After it is set to 2, later such lines are not collected.
-                        if (bodys == 0)
+                        // An entry name is taken from a line with spaces and an "=" after the name
+                        // only while bodys is 0. After it is set to 2, later such lines are not
+                        // collected.
+                        if (bodys == 0 && strAL.IndexOf("=") > 0)
                         {
                             alCadena.Add(strAL.Substring(0, strAL.IndexOf("=") - 1).Trim());
                             bodys = 2;
                         }
-                        else if (bodys == 2 && strAL.Trim()[0] == '=')
+                        else if (bodys == 2 && strAL.Trim().StartsWith("="))
                             bodys = 1;
 
                     }
@@ -350,6 +352,11 @@ namespace Quest.DataCompare.PL
                 }
                 catch
                 {
+                }
+                finally
+                {
+                    if (fs != null)
+                        fs.Close();
                 }
                 return slTNS;
             }
