@@ -261,12 +261,13 @@ namespace Quest.DataCompare.PL
         public void CancelDataRead()
         {
             m_canceling = true;
-            // The args can be cleared by GetRecordCount at any moment, and the field is read twice
-            // here, so this check-then-use can race with that reset.
-            if (m_sourceCountArgs != null)
-                m_sourceCountArgs.Command.Cancel();
-            if (m_targetCountArgs != null)
-                m_targetCountArgs.Command.Cancel();
+            // The args can be cleared by GetRecordCount at any moment, so each field is read once;
+            // a count thread that has not made its command yet has none to cancel.
+            CountArgs sourceArgs = m_sourceCountArgs, targetArgs = m_targetCountArgs;
+            if (sourceArgs != null && sourceArgs.Command != null)
+                sourceArgs.Command.Cancel();
+            if (targetArgs != null && targetArgs.Command != null)
+                targetArgs.Command.Cancel();
 
             m_DataDifference.CancelCompare();
         }
