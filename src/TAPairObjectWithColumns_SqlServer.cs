@@ -371,6 +371,12 @@ namespace Quest.DataCompare.PL
                     return;
                 Settings.LogException(x);
             }
+            finally
+            {
+                // The disposed command stays in the args, where a late Cancel does no harm.
+                if (args != null && args.Command != null)
+                    args.Command.Dispose();
+            }
         }
 
         class CountArgs
