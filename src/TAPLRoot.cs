@@ -139,8 +139,9 @@ namespace Quest.DataCompare.PL
 		public void CancelDataRead()
 		{
 			m_cancelDataRead = true;
-			if (m_currentPair != null)
-				m_currentPair.CancelDataRead();
+			TAPairObjectWithColumns currentPair = m_currentPair;
+			if (currentPair != null)
+				currentPair.CancelDataRead();
 		}
 
 
@@ -307,7 +308,7 @@ namespace Quest.DataCompare.PL
 
 					totalSourceRecordCount += sourceRecCount;
 					totalTargetRecordCount += tgtRecCount;
-					Progress.CurrentIndex = i + 1;
+					Progress.CurrentIndex = sourceCounts.Count;
 				}
 				long totalRecordCount = totalSourceRecordCount + totalTargetRecordCount;
 				int progressMax = (cancelled ? numTablesToCompare : (int)Math.Min(totalRecordCount, int.MaxValue));
@@ -342,7 +343,7 @@ namespace Quest.DataCompare.PL
 				string msg = ResStrHelper.GetResString("UnsuppotedTypeMessage");
 				Settings.LogWarning(string.Format (msg, col.NativeTypeName));
 				Settings.LogWarning("======================================================================");
-				resultList.Add(new TAPLWizardResults(owcTable, true, msg));
+				resultList.Add(new TAPLWizardResults(owcTable, true, string.Format (msg, col.NativeTypeName)));
 				writeToErrorList(errorList, owcTable);
 				return false;
 			}
@@ -1382,6 +1383,8 @@ namespace Quest.DataCompare.PL
 						if (Settings.IsThreadAbortExceptionOnlyByType(e))
 							throw;
 						
+						if (!server.IsSpecificSqlException (e))
+							Script.CloseScriptFile();
 						handleExecutionError (server, e, abortOnError, cmdText, errorList);
 						if (abortOnError)
 							break;
@@ -1459,7 +1462,7 @@ namespace Quest.DataCompare.PL
 		
 		private void changeProgressStep (ScriptKeeper Script, ICommandProgress iProgress, ref int iTabBlock, ref int iPrevTabBlock, int i)
 		{
-			while(iTabBlock + 1 < m_objectIndexes.Count && m_objectIndexes[iTabBlock + 1].Value < i)
+			while(iTabBlock + 1 < m_objectIndexes.Count && m_objectIndexes[iTabBlock + 1].Value <= i)
 				iTabBlock++;
 
 			if (iTabBlock != iPrevTabBlock)
