@@ -40,7 +40,7 @@ namespace Quest.DataCompare.PL
 				// Major is required and minor and build are optional, so "7" gives 7.0.0 and "7.2"
 				// gives 7.2.0. Only a leading match is needed, so any trailing text such as
 				// "-xxxxxxx" is ignored.
-				Match match	= Regex.Match(m_sValue, @"\A *(?<major>[\d]+)( *. *(?<minor>[\d]+)( *. *(?<build>[\d]+)){0,1}){0,1}", RegexOptions.Compiled | RegexOptions.Singleline);
+				Match match	= Regex.Match(m_sValue, @"\A *(?<major>[\d]+)( *\. *(?<minor>[\d]+)( *\. *(?<build>[\d]+)){0,1}){0,1}", RegexOptions.Compiled | RegexOptions.Singleline);
 
 				if (match.Success) {
 					if (match.Groups["major"].Success) {

@@ -149,7 +149,9 @@ namespace Quest.DataCompare.PL
                         Directory.CreateDirectory(m_sTempFolder);
 
                     // FileMode.Create truncates any earlier file of the same name, so the data
-                    // file starts empty.
+                    // file starts empty; one left open by a failed try is closed first.
+                    if (m_fsFileStr != null)
+                        m_fsFileStr.Close();
                     m_fsFileStr = new FileStream(m_sTempFolder + m_sFilename, FileMode.Create);
                     m_posFileStr = new FileStream(positionsFilePath, FileMode.Create);
 
