@@ -340,10 +340,10 @@ namespace Quest.DataCompare.PL
 			{
 				string warnMsgHeader = ResStrHelper.GetResString("UnsuppotedTypeMessageHeader");
 				Settings.LogWarning("======================= " + warnMsgHeader + " ============================");
-				string msg = ResStrHelper.GetResString("UnsuppotedTypeMessage");
-				Settings.LogWarning(string.Format (msg, col.NativeTypeName));
+				string msg = string.Format (ResStrHelper.GetResString("UnsuppotedTypeMessage"), col.NativeTypeName);
+				Settings.LogWarning(msg);
 				Settings.LogWarning("======================================================================");
-				resultList.Add(new TAPLWizardResults(owcTable, true, string.Format (msg, col.NativeTypeName)));
+				resultList.Add(new TAPLWizardResults(owcTable, true, msg));
 				writeToErrorList(errorList, owcTable);
 				return false;
 			}
@@ -1383,9 +1383,7 @@ namespace Quest.DataCompare.PL
 						if (Settings.IsThreadAbortExceptionOnlyByType(e))
 							throw;
 						
-						if (!server.IsSpecificSqlException (e))
-							Script.CloseScriptFile();
-						handleExecutionError (server, e, abortOnError, cmdText, errorList);
+						handleExecutionError (server, Script, e, abortOnError, cmdText, errorList);
 						if (abortOnError)
 							break;
 					}
@@ -1439,7 +1437,7 @@ namespace Quest.DataCompare.PL
 			}
 		}
 		
-		private void handleExecutionError (TAServer server, Exception ex, bool abortOnError, string cmdText, List<string> errList)
+		private void handleExecutionError (TAServer server, ScriptKeeper Script, Exception ex, bool abortOnError, string cmdText, List<string> errList)
 		{
 			if (server.IsSpecificSqlException (ex))
 			{
@@ -1452,6 +1450,7 @@ namespace Quest.DataCompare.PL
 				return;
 			}
 			
+			Script.CloseScriptFile();
 			server.Connection.Disconnect();
 			Settings.LogError (Settings.Log__ExecutionError);
 			Settings.LogInfo (Settings.Log__ExecutionError_Command + cmdText);
