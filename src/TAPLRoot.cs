@@ -1025,6 +1025,8 @@ namespace Quest.DataCompare.PL
 					break;
 				case RowsScriptType.RecordsPerTable:
 					perTable = synchOptions.ExtractionNumber;
+					for (int i = 0; i < tablesToSync.Count; i++)
+						numRecordsToScript += Math.Min(inserts[i] + updates[i] + deletes[i], (int)perTable);
 					break;
 				default:
 					throw new Exception("ExtractionType '" + synchOptions.ExtractionType + "' is not supported.");
