@@ -77,12 +77,12 @@ namespace Quest.DataCompare.PL
         /// Kept as fields so that CancelCompare, which may be called from another thread, can
         /// cancel running commands.
         /// </summary>
-        DbCommand c1, c2;
-        DbDataReader dr1, dr2;
+        DbCommand m_sourceCommand, m_targetCommand;
+        DbDataReader m_sourceReader, m_targetReader;
         /// <summary>
         /// Set by the query threads and rethrown on the calling thread by ExecuteQuery.
         /// </summary>
-        Exception exc1, exc2;
+        Exception m_sourceException, m_targetException;
         object[] m_arrObjUnion;//массив для записей
         object[] m_arrObjEqual;// массив для записей сравниваемых объектов
         bool[] m_columnIgnoreList; // признаки колонок, игнорируемых при сравнении
@@ -197,10 +197,10 @@ namespace Quest.DataCompare.PL
         public void CancelCompare()
         {
             m_cancelCompare = true;
-            if (c1 != null)
-                c1.Cancel();
-            if (c2 != null)
-                c2.Cancel();
+            if (m_sourceCommand != null)
+                m_sourceCommand.Cancel();
+            if (m_targetCommand != null)
+                m_targetCommand.Cancel();
         }
 
         /// <summary>
@@ -265,10 +265,10 @@ namespace Quest.DataCompare.PL
             // cancelled before the readers are closed, as at the end of the compare.
             if (m_cancelCompare)
             {
-                c1.Cancel();
-                c2.Cancel();
-                dr1.Close();
-                dr2.Close();
+                m_sourceCommand.Cancel();
+                m_targetCommand.Cancel();
+                m_sourceReader.Close();
+                m_targetReader.Close();
                 Settings.LogInfo(Settings.Log__ComparisonCanceled);
                 return;
             }
@@ -276,7 +276,7 @@ namespace Quest.DataCompare.PL
             if (progress != null)
                 progress.SetMessage("COMPARE");
 
-            // Needs dr1.FieldCount, so it can only run after the queries have opened.
+            // Needs m_sourceReader.FieldCount, so it can only run after the queries have opened.
             CreateArraysForDiffAndEqualData();
 
             try
@@ -287,10 +287,10 @@ namespace Quest.DataCompare.PL
                 context.CompareFlags = compareFlags;
                 context.CmpOptions = cmpOptions;
                 context.Progress = progress;
-                context.RowSource = new object[dr1.FieldCount];
-                context.RowTarget = new object[dr2.FieldCount];
-                context.RowSourcePrevious = new object[dr1.FieldCount];
-                context.RowTargetPrevious = new object[dr1.FieldCount];
+                context.RowSource = new object[m_sourceReader.FieldCount];
+                context.RowTarget = new object[m_targetReader.FieldCount];
+                context.RowSourcePrevious = new object[m_sourceReader.FieldCount];
+                context.RowTargetPrevious = new object[m_sourceReader.FieldCount];
 
                 // Both sides are primed before the loop starts. An empty result leaves its row
                 // null and its reader flagged as not alive.
@@ -373,11 +373,11 @@ namespace Quest.DataCompare.PL
                 DataKeepersEndAddingRows();
                 // Commands are cancelled before the readers are closed, so Close does not read
                 // through the rest of a large result.
-                c1.Cancel();
-                c2.Cancel();
+                m_sourceCommand.Cancel();
+                m_targetCommand.Cancel();
                 try
                 {
-                    dr1.Close(); // Close SqlDataReader.
+                    m_sourceReader.Close(); // Close SqlDataReader.
                 }
                 catch (SqlException exc)
                 {
@@ -385,7 +385,7 @@ namespace Quest.DataCompare.PL
                 }
                 try
                 {
-                    dr2.Close(); // Close SqlDataReader.
+                    m_targetReader.Close(); // Close SqlDataReader.
                 }
                 catch (SqlException exc)
                 {
@@ -770,12 +770,12 @@ namespace Quest.DataCompare.PL
         
         private void ReadRowFromSource(ComparisonContext c)
         {
-            c.SourceReaderAlive = ReadRow(dr1, ref c.RowSource, c.RowSourcePrevious, c.Progress);
+            c.SourceReaderAlive = ReadRow(m_sourceReader, ref c.RowSource, c.RowSourcePrevious, c.Progress);
         }
 
         private void ReadRowFromTarget(ComparisonContext c)
         {
-            c.TargetReaderAlive = ReadRow(dr2, ref c.RowTarget, c.RowTargetPrevious, c.Progress);
+            c.TargetReaderAlive = ReadRow(m_targetReader, ref c.RowTarget, c.RowTargetPrevious, c.Progress);
         }
 
         /// <summary>
@@ -1102,7 +1102,7 @@ namespace Quest.DataCompare.PL
             }
 
             //for adding into differ and into equals tables
-            m_arrObjEqual = new object[dr1.FieldCount + m_targetIndexesForEqualsDK.Count];// not recored for sync
+            m_arrObjEqual = new object[m_sourceReader.FieldCount + m_targetIndexesForEqualsDK.Count];// not recored for sync
         }
 
         private void ExecuteQuery(TAObjectWithColumns iTableSource, TAObjectWithColumns iTableTarget, string sQuerySource, string sQueryTarget)
@@ -1113,14 +1113,14 @@ namespace Quest.DataCompare.PL
             if (!iTableTarget.Connection.Connected)
                 iTableTarget.Connection.Connect();
 
-            c1 = iTableSource.Connection.CreateDbCommand(sQuerySource);
-            c2 = iTableTarget.Connection.CreateDbCommand(sQueryTarget);
+            m_sourceCommand = iTableSource.Connection.CreateDbCommand(sQuerySource);
+            m_targetCommand = iTableTarget.Connection.CreateDbCommand(sQueryTarget);
 
-            c1.CommandTimeout = iTableSource.Connection.Parameters.ExecutionTimeout;
-            c2.CommandTimeout = iTableTarget.Connection.Parameters.ExecutionTimeout;
+            m_sourceCommand.CommandTimeout = iTableSource.Connection.Parameters.ExecutionTimeout;
+            m_targetCommand.CommandTimeout = iTableTarget.Connection.Parameters.ExecutionTimeout;
 
             // Both queries run on separate threads so their execution time overlaps.
-            exc1 = exc2 = null;
+            m_sourceException = m_targetException = null;
             var threadFirst = new Thread(OpenFirstQuery);
             var threadSecond = new Thread(OpenSecondQuery);
             threadFirst.Start();
@@ -1131,25 +1131,25 @@ namespace Quest.DataCompare.PL
 
             // The source error wins when both fail. Any reader that did open is closed before the
             // error is rethrown.
-            if (exc1 != null)
+            if (m_sourceException != null)
             {
                 Settings.LogError(Settings.Log__TableReadingError);
-                Settings.LogException(exc1);
-                if (dr1 != null)
-                    dr1.Close();
-                if (dr2 != null)
-                    dr2.Close();
-                throw exc1;
+                Settings.LogException(m_sourceException);
+                if (m_sourceReader != null)
+                    m_sourceReader.Close();
+                if (m_targetReader != null)
+                    m_targetReader.Close();
+                throw m_sourceException;
             }
-            if (exc2 != null)
+            if (m_targetException != null)
             {
                 Settings.LogError(Settings.Log__TableReadingError);
-                Settings.LogException(exc2);
-                if (dr1 != null)
-                    dr1.Close();
-                if (dr2 != null)
-                    dr2.Close();
-                throw exc2;
+                Settings.LogException(m_targetException);
+                if (m_sourceReader != null)
+                    m_sourceReader.Close();
+                if (m_targetReader != null)
+                    m_targetReader.Close();
+                throw m_targetException;
             }
         }
 
@@ -1157,11 +1157,11 @@ namespace Quest.DataCompare.PL
         {
             try
             {
-                dr1 = c1.ExecuteReader(); // Initialize SqlDataReader.
+                m_sourceReader = m_sourceCommand.ExecuteReader(); // Initialize SqlDataReader.
             }
             catch (Exception ex)
             {
-                exc1 = ex;
+                m_sourceException = ex;
             }
         }
 
@@ -1169,11 +1169,11 @@ namespace Quest.DataCompare.PL
         {
             try
             {
-                dr2 = c2.ExecuteReader(); // Initialize SqlDataReader.
+                m_targetReader = m_targetCommand.ExecuteReader(); // Initialize SqlDataReader.
             }
             catch (Exception ex)
             {
-                exc2 = ex;
+                m_targetException = ex;
             }
         }
 
