@@ -366,24 +366,14 @@ namespace Quest.DataCompare.PL
         #region ICloneable Members
         public virtual object Clone()
         {
-            Type Tip;
-            System.Reflection.ConstructorInfo ConstructorExt;
-            CNSConnection objection;
-
-            System.Type[] tiposCallConst;
-
-            Tip = this.GetType();
-            tiposCallConst = System.Type.EmptyTypes;
-
-
-            ConstructorExt = Tip.GetConstructor(tiposCallConst);
+            System.Reflection.ConstructorInfo constructor = this.GetType().GetConstructor(System.Type.EmptyTypes);
 
             // The clone shares the same ConnectParams instance, so changing CurrentDB on one is
             // seen by the other.
-            objection = (CNSConnection) ConstructorExt.Invoke(null);
-            objection.SetConnectionOptions(this.m_ConnectionOptions);
+            CNSConnection clone = (CNSConnection) constructor.Invoke(null);
+            clone.SetConnectionOptions(this.m_ConnectionOptions);
 
-            return objection;
+            return clone;
         }
 
         /// <summary>

@@ -31,16 +31,12 @@ namespace Quest.DataCompare.PL
         public int GetIndexByName(string name)
         {
             // Throws KeyNotFoundException for an unknown name.
-            int iIndex = m_indexDic[name];
-
-            return iIndex;
+            return m_indexDic[name];
         }
 
         public string GetNameByIndex(int iIndex)
         {
-            DKColumn dcColumn = m_columns[iIndex];
-
-            return dcColumn.ColumnName;
+            return m_columns[iIndex].ColumnName;
         }
 
         public void Remove(string name)

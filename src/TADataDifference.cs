@@ -185,7 +185,7 @@ namespace Quest.DataCompare.PL
             if (col != null)
                 sTemp = col.NameQuotedForSelect + " as " + uniqueName + ",";
             else
-                sTemp = "" + " as " + uniqueName + ",";
+                sTemp = " as " + uniqueName + ",";
 
             return sTemp;
         }
@@ -218,8 +218,6 @@ namespace Quest.DataCompare.PL
             IList<TAPairColumnWithUniqueNames> listForSelect = CreateUniqueNamesForColumns(m_Owner.ColumnPairs);
             TAObjectWithColumns iTableSource = m_Owner.Source;
             TAObjectWithColumns iTableTarget = m_Owner.Target;
-            DictionaryList iColsSource = iTableSource.Columns;
-            DictionaryList iColsTarget = iTableTarget.Columns;
 
             m_arrKeyColumns = new List<TAPairColumnWithUniqueNames>();
             m_arrNotKeyColumns = new List<TAPairColumnWithUniqueNames>();

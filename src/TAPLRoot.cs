@@ -129,8 +129,7 @@ namespace Quest.DataCompare.PL
 			{
 				return ComparisionType.StringTypesDifferLength;
 			}
-			ComparisionType retVal = (ComparisionType) m_compareMatrix[(int)SourceType,(int)TargetType];
-			return retVal;
+			return (ComparisionType) m_compareMatrix[(int)SourceType,(int)TargetType];
 		}
 
 		/// <summary>

@@ -200,7 +200,6 @@ namespace Quest.DataCompare.PL
 			m_FileStream = null;
 			m_sPath = null;
 			m_sMemoryText = null;
-			m_sPath = null;
 			m_bIsNull = true;
 		}
 
