@@ -260,28 +260,28 @@ namespace Quest.DataCompare.PL
 
             if (s_dkIdentifier != m_sFilename) {
                 s_dkIdentifier = m_sFilename;
-                s_rowDic2 = new Dictionary<int, DKRow>();
+                s_previousBlockRows = new Dictionary<int, DKRow>();
             } else {
-                if (s_rowDic1.ContainsKey(rowIndex))
-                    return s_rowDic1[rowIndex];
+                if (s_currentBlockRows.ContainsKey(rowIndex))
+                    return s_currentBlockRows[rowIndex];
 
-                if (s_rowDic2.ContainsKey(rowIndex))
-                    return s_rowDic2[rowIndex];
+                if (s_previousBlockRows.ContainsKey(rowIndex))
+                    return s_previousBlockRows[rowIndex];
 
                 // On a miss, the current block becomes the previous one before a new block is
                 // loaded.
-                s_rowDic2 = s_rowDic1;
+                s_previousBlockRows = s_currentBlockRows;
             }
 
-            Dictionary<int, DKRow> prevRowDic = s_rowDic1;
-            s_rowDic1 = new Dictionary<int, DKRow>();
+            Dictionary<int, DKRow> previousBlockRows = s_currentBlockRows;
+            s_currentBlockRows = new Dictionary<int, DKRow>();
 
-            readFromFile(s_rowDic1, rowIndex, curDataSource == s_dkIdentifier, prevRowDic);
+            readFromFile(s_currentBlockRows, rowIndex, curDataSource == s_dkIdentifier, previousBlockRows);
 
-            return s_rowDic1[rowIndex];
+            return s_currentBlockRows[rowIndex];
         }
 
-        private void readFromFile(Dictionary<int, DKRow> alRows, int firstRowIndex, bool sameDataSource, Dictionary<int, DKRow> prevDic) {
+        private void readFromFile(Dictionary<int, DKRow> blockRows, int firstRowIndex, bool sameDataSource, Dictionary<int, DKRow> previousBlockRows) {
             int rowsInBlock = 0;
             long startBlockPos;
 
@@ -315,14 +315,14 @@ namespace Quest.DataCompare.PL
                 bool continueDeserealizing = false;
                 for (int i = 0; i < rowsInBlock; i++) {
                     int rowInd = firstRowIndex + i;
-                    if (sameDataSource && prevDic.ContainsKey(rowInd)) {
-                        alRows.Add(rowInd, prevDic[rowInd]);
+                    if (sameDataSource && previousBlockRows.ContainsKey(rowInd)) {
+                        blockRows.Add(rowInd, previousBlockRows[rowInd]);
                         continueDeserealizing = true;
                     } else if (!continueDeserealizing) {
                         object[] row = deserealizeRow(dataFileStr, dataReader);
 
                         DKRow dkRow = new DKRow(this, row, rowInd);
-                        alRows.Add(rowInd, dkRow);
+                        blockRows.Add(rowInd, dkRow);
                     }
                 }
             }
@@ -520,8 +520,8 @@ namespace Quest.DataCompare.PL
 
         #region row cache
 
-        private static Dictionary<int, DKRow> s_rowDic1 = new Dictionary<int, DKRow>();
-        private static Dictionary<int, DKRow> s_rowDic2 = new Dictionary<int, DKRow>();
+        private static Dictionary<int, DKRow> s_currentBlockRows = new Dictionary<int, DKRow>();
+        private static Dictionary<int, DKRow> s_previousBlockRows = new Dictionary<int, DKRow>();
 
         private static string s_dkIdentifier = null;
         #endregion

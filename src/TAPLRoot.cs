@@ -952,9 +952,9 @@ namespace Quest.DataCompare.PL
 			bool bSyncTargetWithSource, List<TAPairObjectWithColumns> TablesToSync, SynchOptions synchOptions, 
 			ICommandProgress iProgress)
 		{
-			ScriptKeeper sScript = new ScriptKeeper(stream, streamEncoding, bytesToLoad);
-			GenerateScript(sScript, bSyncTargetWithSource, TablesToSync, synchOptions, iProgress);
-			return sScript;
+			ScriptKeeper script = new ScriptKeeper(stream, streamEncoding, bytesToLoad);
+			GenerateScript(script, bSyncTargetWithSource, TablesToSync, synchOptions, iProgress);
+			return script;
 		}
 
 		/// <summary>
@@ -1144,16 +1144,16 @@ namespace Quest.DataCompare.PL
 		    script.CloseScriptFile();
 
 		}
-		private void setObjectIndex (ScriptKeeper sScript, string objectName)
+		private void setObjectIndex (ScriptKeeper script, string objectName)
         {
             int count = m_objectIndexes.Count;
             if (count > 0)
             {
                 // for empty commands we should not store script index
-                if (m_objectIndexes[count - 1].Value == sScript.StatementCount)
+                if (m_objectIndexes[count - 1].Value == script.StatementCount)
                     m_objectIndexes.RemoveAt(count - 1);
             }
-            m_objectIndexes.Add (new KeyValuePair<string, int> (objectName, sScript.StatementCount));
+            m_objectIndexes.Add (new KeyValuePair<string, int> (objectName, script.StatementCount));
 		}
 		
 		private void calcRecCountToScript (OperationScripter.SynchronizationState state , ref int recPerTable)
@@ -1297,19 +1297,19 @@ namespace Quest.DataCompare.PL
 		/// Execute a SSQL Script
 		/// </summary>
 		/// <param name="SyncTargetWithSource">Bool, wich shows what direction </param>
-		/// <param name="SS">Where we get script to execute</param>
+		/// <param name="Script">Where we get script to execute</param>
 		/// <param name="options">SynchOptions</param>
 		/// <param name="iProgress">Object, that manage progress bar</param>
 		/// <param name="abortOnError">Specifies whether to stop on error.</param>
 		/// <returns>Returns the error list as a multiline string in case of <paramref name="abortOnError"/> = <c>false</c></returns>
-		public String ExecuteScript(bool SyncTargetWithSource, ScriptKeeper SS, SynchOptions options, bool abortOnError, ICommandProgress iProgress)
+		public String ExecuteScript(bool SyncTargetWithSource, ScriptKeeper Script, SynchOptions options, bool abortOnError, ICommandProgress iProgress)
 		{
 			Settings.LogInfo(Settings.Log__ScriptExecution_Started);
 
 			String retVal = String.Empty;
-			if (null == SS)
+			if (null == Script)
 				throw new ArgumentNullException("Script");
-			retVal = execute(SyncTargetWithSource, SS, options, abortOnError, iProgress);
+			retVal = execute(SyncTargetWithSource, Script, options, abortOnError, iProgress);
 			
 			Settings.LogInfo(Settings.Log__ScriptExecution_Completed);
 			return retVal;
