@@ -249,18 +249,18 @@ namespace Quest.DataCompare.PL
                 localizedServers.Add(new KeyValuePair<string, string>(DataSource + System.IO.Path.DirectorySeparatorChar + "Network" + System.IO.Path.DirectorySeparatorChar + "Admin" + System.IO.Path.DirectorySeparatorChar + "Servers", String.Empty));
                 localizedServers.Add(new KeyValuePair<string, string>(".", "Servers" + System.IO.Path.DirectorySeparatorChar + filename));
                 localizedServers.Add(new KeyValuePair<string, string>(".", filename));
-                bool deteced = false;
+                bool detected = false;
                 string localizedFile = sfile;
                 foreach (KeyValuePair<string, string> kvp in localizedServers)
                 {
                     localizedFile = sSrvDir + System.IO.Path.DirectorySeparatorChar + kvp.Key + System.IO.Path.DirectorySeparatorChar + kvp.Value;
                     if (new System.IO.FileInfo(localizedFile).Exists)
                     {
-                        deteced = true;
+                        detected = true;
                         break;
                     }
                 }
-                if (deteced)
+                if (detected)
                     sfile = localizedFile;
             }
             fi = new System.IO.FileInfo(sfile);

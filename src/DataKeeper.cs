@@ -73,7 +73,7 @@ namespace Quest.DataCompare.PL
 
         int m_rowCount;
 
-        bool[] m_isDtaCell; //is cell value wrapper type(DataCell) or object type ?
+        bool[] m_isDataCell; //is cell value wrapper type(DataCell) or object type ?
 
         ConfirmRetryHandler confirmRetry;
         EventHandler<RowAddedEventArgs> rowAdded;
@@ -217,7 +217,7 @@ namespace Quest.DataCompare.PL
                 m_posWriter.Write(m_fsFileStr.Position);
             });
 
-            writeToStream(m_fsFileStr, delegate { serealizeRow(row); });
+            writeToStream(m_fsFileStr, delegate { serializeRow(row); });
 
             m_rowCount++;
             OnRowAdded(row);
@@ -227,15 +227,15 @@ namespace Quest.DataCompare.PL
         /// The stream position is restored before each attempt, so a retry after a partial write
         /// overwrites the partial bytes instead of appending after them.
         /// </summary>
-        private void writeToStream(Stream sream, EventHandler serealize) {
-            long curPos = sream.Position;
+        private void writeToStream(Stream stream, EventHandler serialize) {
+            long curPos = stream.Position;
             bool retry = true;
             while (retry) {
                 try {
-                    if (sream.Position != curPos)
-                        sream.Position = curPos;
+                    if (stream.Position != curPos)
+                        stream.Position = curPos;
 
-                    serealize(this, EventArgs.Empty);
+                    serialize(this, EventArgs.Empty);
 
                     retry = false;
                 }
@@ -312,14 +312,14 @@ namespace Quest.DataCompare.PL
 
                 BinaryReader dataReader = new BinaryReader(dataFileStr);
 
-                bool continueDeserealizing = false;
+                bool continueDeserializing = false;
                 for (int i = 0; i < rowsInBlock; i++) {
                     int rowInd = firstRowIndex + i;
                     if (sameDataSource && previousBlockRows.ContainsKey(rowInd)) {
                         blockRows.Add(rowInd, previousBlockRows[rowInd]);
-                        continueDeserealizing = true;
-                    } else if (!continueDeserealizing) {
-                        object[] row = deserealizeRow(dataFileStr, dataReader);
+                        continueDeserializing = true;
+                    } else if (!continueDeserializing) {
+                        object[] row = deserializeRow(dataFileStr, dataReader);
 
                         DKRow dkRow = new DKRow(this, row, rowInd);
                         blockRows.Add(rowInd, dkRow);
@@ -328,14 +328,14 @@ namespace Quest.DataCompare.PL
             }
         }
 
-        private void serealizeRow(object[] row) {
+        private void serializeRow(object[] row) {
             // The DataCell layout is fixed by the first row written. Reads assume every row has
             // the same cell kinds in each column.
-            if (m_isDtaCell == null) {
-                m_isDtaCell = new bool[row.Length];
+            if (m_isDataCell == null) {
+                m_isDataCell = new bool[row.Length];
 
                 for (int i = 0; i < row.Length; i++)
-                    m_isDtaCell[i] = row[i] is DataCell;
+                    m_isDataCell[i] = row[i] is DataCell;
             }
 
             for (int i = 0; i < row.Length; i++) {
@@ -343,7 +343,7 @@ namespace Quest.DataCompare.PL
                 if (row[i] is DataCell) {
                     DataCell dC = (DataCell)row[i];
                     // A DataCell writes its status byte ahead of the type tag, which is why reads
-                    // consult m_isDtaCell before reading the tag.
+                    // consult m_isDataCell before reading the tag.
                     m_dataWriter.Write((byte)dC.Status);
                     val = dC.Value;
                 } else
@@ -405,13 +405,13 @@ namespace Quest.DataCompare.PL
             get { return m_readFormatter; }
         }
 
-        private object[] deserealizeRow(FileStream fs, BinaryReader dataReader) {
+        private object[] deserializeRow(FileStream fs, BinaryReader dataReader) {
             // Only m_realColumnCount values are read, matching the count given to BeginAddingRows.
             object[] row = new object[m_realColumnCount];
 
             for (int i = 0; i < m_realColumnCount; i++) {
                 CellState state = CellState.NotCompared;
-                if (m_isDtaCell[i]) {
+                if (m_isDataCell[i]) {
                     state = (CellState)dataReader.ReadByte();
                 }
 
@@ -480,7 +480,7 @@ namespace Quest.DataCompare.PL
                         break;
                 }
 
-                row[i] = m_isDtaCell[i] ? new DataCell(val, state) : val;
+                row[i] = m_isDataCell[i] ? new DataCell(val, state) : val;
             }
 
             return row;

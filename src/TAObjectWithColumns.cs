@@ -319,7 +319,7 @@ namespace Quest.DataCompare.PL
         /// If no key column passes the filter, " WHERE " is still written with no conditions after
         /// it; callers guard this with CanScriptDelete.
         /// </summary>
-        protected void ScriptWhere(SyncDataContext context, DKRow row, DataCompareOptions.SynchOptions syncOptions, ScriptKeeper sk, ref bool isError, StringBuilder exceptionText, bool ternimateStatement)
+        protected void ScriptWhere(SyncDataContext context, DKRow row, DataCompareOptions.SynchOptions syncOptions, ScriptKeeper sk, ref bool isError, StringBuilder exceptionText, bool terminateStatement)
         {
             sk.Write(" WHERE ");
 
@@ -345,7 +345,7 @@ namespace Quest.DataCompare.PL
                 }
             }
 
-            if (ternimateStatement)
+            if (terminateStatement)
             {
                 sk.Write(StatementDelimiter);
                 sk.Write(System.Environment.NewLine);
@@ -393,9 +393,9 @@ namespace Quest.DataCompare.PL
             }
         }
 
-        private void writeErrors(ScriptKeeper sk, bool isErorr, StringBuilder exceptionText)
+        private void writeErrors(ScriptKeeper sk, bool isError, StringBuilder exceptionText)
         {
-            if (isErorr)
+            if (isError)
             {
                 // The collected errors are written as a single SQL block comment, so the script
                 // stays runnable; comment marks in the values are broken up so that the comment

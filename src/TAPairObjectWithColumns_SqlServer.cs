@@ -314,7 +314,7 @@ namespace Quest.DataCompare.PL
                 targetCount = m_targetCountArgs.Count;
 
                 // The counts are also returned on failure; a failed side reports 0.
-                return m_sourceCountArgs.CompetedSuccessfully && m_targetCountArgs.CompetedSuccessfully;
+                return m_sourceCountArgs.CompletedSuccessfully && m_targetCountArgs.CompletedSuccessfully;
             }
             finally
             {
@@ -332,7 +332,7 @@ namespace Quest.DataCompare.PL
                 args = (CountArgs)state;
                 TAObjectWithColumns dataObject = args.Object;
 
-                // A missing object leaves CompetedSuccessfully false, so the whole count reports
+                // A missing object leaves CompletedSuccessfully false, so the whole count reports
                 // failure.
                 if (dataObject == null)
                     return;
@@ -349,11 +349,11 @@ namespace Quest.DataCompare.PL
                 if (result != null && result != DBNull.Value)
                 {
                     args.Count = Convert.ToInt64(result);
-                    args.CompetedSuccessfully = true;
+                    args.CompletedSuccessfully = true;
                 }
                 else
                 {
-                    args.CompetedSuccessfully = false;
+                    args.CompletedSuccessfully = false;
                 }
             }
             catch (StackOverflowException)
@@ -385,13 +385,13 @@ namespace Quest.DataCompare.PL
             public TAObjectWithColumns Object;
             public string CustomFilter;
             public Int64 Count;
-            public bool CompetedSuccessfully;
+            public bool CompletedSuccessfully;
 
             public CountArgs(TAObjectWithColumns obj, string customFilter)
             {
                 Object = obj;
                 CustomFilter = customFilter;
-                CompetedSuccessfully = false;
+                CompletedSuccessfully = false;
             }
         }
 
