@@ -1,8 +1,3 @@
-#region
-
-
-#endregion
-
 namespace Quest.DataCompare.PL.Enumerators
 {
     /// <summary>
