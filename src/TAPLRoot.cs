@@ -861,11 +861,11 @@ namespace Quest.DataCompare.PL
 		public List<TAObjectWithColumns> GetAllTablesFromServer(TAServer server)
 		{
 			List<TAObjectWithColumns> tables = new List<TAObjectWithColumns> ();
-			foreach (TADatabase TDB in server.SchemaList)
+			foreach (TADatabase db in server.SchemaList)
 			{
-				foreach (TAObjectWithColumns TT in TDB.Tables)
+				foreach (TAObjectWithColumns table in db.Tables)
 				{
-					tables.Add(TT);
+					tables.Add(table);
 				}
 			}
 			return tables;
@@ -875,11 +875,11 @@ namespace Quest.DataCompare.PL
 		{
 			List<TAObjectWithColumns> views = new List<TAObjectWithColumns>();
 
-			foreach (TADatabase TDB in server.SchemaList)
+			foreach (TADatabase db in server.SchemaList)
 			{
-				foreach (TAObjectWithColumns TT in TDB.Views)
+				foreach (TAObjectWithColumns view in db.Views)
 				{
-					views.Add(TT);
+					views.Add(view);
 				}
 			}
 			return views;
@@ -888,11 +888,11 @@ namespace Quest.DataCompare.PL
 		public TAObjectWithColumns AutoMappingSearchTarget(TAObjectWithColumns Source, List<TAObjectWithColumns> Targets)
 		{
 			List<TAObjectWithColumns> itemList = new List<TAObjectWithColumns>();
-			foreach (TAObjectWithColumns srcTab in Targets)
+			foreach (TAObjectWithColumns tgtTab in Targets)
 			{
-				if (Source.Name.ToUpperInvariant() == srcTab.Name.ToUpperInvariant())
+				if (Source.Name.ToUpperInvariant() == tgtTab.Name.ToUpperInvariant())
 				{
-					itemList.Add(srcTab);
+					itemList.Add(tgtTab);
 				}
 			}
 
@@ -921,15 +921,15 @@ namespace Quest.DataCompare.PL
 					}
 				}
 
-				int maxCol = -1;
+				int maxRepeat = -1;
 				int maxColIndex = 0;
 
 				for (int n = 0; n < itemList.Count; n++)
 				{
-					if (maxCol < repeats[n])
+					if (maxRepeat < repeats[n])
 					{
 						maxColIndex = n;
-						maxCol = repeats[n];
+						maxRepeat = repeats[n];
 					}
 				}
 				return itemList[maxColIndex];
