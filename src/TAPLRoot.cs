@@ -422,18 +422,18 @@ namespace Quest.DataCompare.PL
 				foreach (TAObjectWithColumns tab in db.Tables)
 				{
 					bFound = false;
-					foreach (TAPairObjectWithColumns pTables in m_TableList)
+					foreach (TAPairObjectWithColumns pOWC in m_TableList)
 					{
-                        if (db.Name == pTables.CaptionSourceSchema && tab.Name == pTables.CaptionSourceTable)
+                        if (db.Name == pOWC.CaptionSourceSchema && tab.Name == pOWC.CaptionSourceTable)
 						{
 							//to complete any table with new columns from source database
 							bool bFoundCol = false;
-							foreach (TAColumn cTables in tab.Columns)
+							foreach (TAColumn srcCol in tab.Columns)
 							{
 								bFoundCol = false;
-								foreach (TAPairColumn pCols in pTables.ColumnPairs)
+								foreach (TAPairColumn pCol in pOWC.ColumnPairs)
 								{
-									if (pCols.CaptionSource == cTables.Name)
+									if (pCol.CaptionSource == srcCol.Name)
 									{
 										bFoundCol = true;
 										break;
@@ -442,7 +442,7 @@ namespace Quest.DataCompare.PL
 
 								if (!bFoundCol)
 								{
-									FillObjectWithSources(pTables, cTables);
+									FillObjectWithSources(pOWC, srcCol);
 								}
 							}
 							bFound = true;
