@@ -266,71 +266,69 @@ namespace Quest.DataCompare.PL
             fi = new System.IO.FileInfo(sfile);
             if (fi.Exists)
             {
-                System.IO.StreamReader fs = null;
+                System.IO.StreamReader reader = null;
                 try
                 {
-                    fs = new System.IO.StreamReader(sfile);
+                    reader = new System.IO.StreamReader(sfile);
                     DataSet tnsnames = new DataSet();
 
-                    string strOLEDBCommand = ConStrings.OLEDB_OraTNS;
-
-                    strOLEDBCommand = string.Format(strOLEDBCommand, sfile);
+                    string connectionString = string.Format(ConStrings.OLEDB_OraTNS, sfile);
 
                     int bodys = 0;
 
-                    List<string> alCadena = new List<string>();
-                    while (!fs.EndOfStream)
+                    List<string> linePrefixes = new List<string>();
+                    while (!reader.EndOfStream)
                     {
-                        string strAL = fs.ReadLine();
+                        string line = reader.ReadLine();
 
                         // Comment lines are skipped. The collected line prefixes become LIKE
                         // patterns for the OLE DB query below.
-                        if (strAL.Trim().IndexOf("#") == 0)
+                        if (line.Trim().IndexOf("#") == 0)
                             continue;
 
-                        if (strAL.Trim().StartsWith("("))
+                        if (line.Trim().StartsWith("("))
                         {
-                            if (strAL.Trim().IndexOf("(") > 0)
+                            if (line.Trim().IndexOf("(") > 0)
                             {
-                                alCadena.Add(strAL.Substring(0, strAL.IndexOf("=") - 1).Trim());
+                                linePrefixes.Add(line.Substring(0, line.IndexOf("=") - 1).Trim());
                                 break;
                             }
                             else
-                                alCadena.Add(strAL.Trim());
+                                linePrefixes.Add(line.Trim());
 
                             continue;
                         }
 
-                        if (strAL.IndexOf(" ") == -1)
+                        if (line.IndexOf(" ") == -1)
                         {
-                            alCadena.Add(strAL);
+                            linePrefixes.Add(line);
                             continue;
                         }
 
                         // An entry name is taken from a line with spaces and an "=" after the name
                         // only while bodys is 0. After it is set to 2, later such lines are not
                         // collected.
-                        if (bodys == 0 && strAL.IndexOf("=") > 0)
+                        if (bodys == 0 && line.IndexOf("=") > 0)
                         {
-                            alCadena.Add(strAL.Substring(0, strAL.IndexOf("=") - 1).Trim());
+                            linePrefixes.Add(line.Substring(0, line.IndexOf("=") - 1).Trim());
                             bodys = 2;
                         }
-                        else if (bodys == 2 && strAL.Trim().StartsWith("="))
+                        else if (bodys == 2 && line.Trim().StartsWith("="))
                             bodys = 1;
 
                     }
 
-                    fs.Close();
+                    reader.Close();
 
                     string sql = "select inicio from [" + (filename.Replace(".", "#")) + "$] where ";
-                    foreach (string s in alCadena)
+                    foreach (string s in linePrefixes)
                         sql += "inicio like ? or ";
                     // This removes the trailing " or ". An empty prefix list would leave no " or "
                     // to find.
                     sql = sql.Substring(0, sql.LastIndexOf(" or "));
 
-                    System.Data.OleDb.OleDbDataAdapter oleDBAdp = new System.Data.OleDb.OleDbDataAdapter(sql, strOLEDBCommand);
-                    foreach (string s in alCadena)
+                    System.Data.OleDb.OleDbDataAdapter oleDBAdp = new System.Data.OleDb.OleDbDataAdapter(sql, connectionString);
+                    foreach (string s in linePrefixes)
                         oleDBAdp.SelectCommand.Parameters.AddWithValue("?", s + "%");
                     oleDBAdp.Fill(tnsnames);
 
@@ -355,8 +353,8 @@ namespace Quest.DataCompare.PL
                 }
                 finally
                 {
-                    if (fs != null)
-                        fs.Close();
+                    if (reader != null)
+                        reader.Close();
                 }
                 return slTNS;
             }
